@@ -103,13 +103,16 @@ namespace VsixSignTool
                 return false;
 
             int lIndex = mArgsList.IndexOf(kPfxSwitch);
-            // The value is whatever follows "/f"; if "/f" is the last argument this index is past
-            // the end and throws.
+            // The value is whatever follows "/f"; a switch with nothing after it is unexpected.
+            if (lIndex + 1 >= mArgsList.Count)
+                return false;
             mPfxPath = mArgsList[lIndex + 1];
 
             if (mArgsList.Contains(kPasswordSwitch))
             {
                 lIndex = mArgsList.IndexOf(kPasswordSwitch);
+                if (lIndex + 1 >= mArgsList.Count)
+                    return false;
                 mPassword = mArgsList[lIndex + 1];
             }
 

@@ -79,6 +79,8 @@ namespace VsixSignTool.Tests
             Assert.Equal(1, Run("/f", mPfxPath, "/p", "secret", mPackagePath));
             Assert.Equal(1, Run("sign", "/f", mPfxPath, "/p", "wrong", mPackagePath));
             Assert.Equal(1, Run("sign", "/f", mPfxPath, "/p", "secret", Path.Combine(mFolder, "none.vsix")));
+            Assert.Equal(1, Run("sign", "/f"));
+            Assert.Equal(1, Run("sign", "/f", mPfxPath, "/p"));
             Assert.False(Validate(lPackage => { }));
         }
     }
