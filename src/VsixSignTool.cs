@@ -103,15 +103,16 @@ namespace VsixSignTool
                 return false;
 
             int lIndex = mArgsList.IndexOf(kPfxSwitch);
-            // The value is whatever follows "/f"; a switch with nothing after it is unexpected.
-            if (lIndex + 1 >= mArgsList.Count)
+            // The value is whatever follows "/f"; a switch with nothing after it, or with only its
+            // value and no package path after that, is unexpected.
+            if (lIndex + 2 >= mArgsList.Count)
                 return false;
             mPfxPath = mArgsList[lIndex + 1];
 
             if (mArgsList.Contains(kPasswordSwitch))
             {
                 lIndex = mArgsList.IndexOf(kPasswordSwitch);
-                if (lIndex + 1 >= mArgsList.Count)
+                if (lIndex + 2 >= mArgsList.Count)
                     return false;
                 mPassword = mArgsList[lIndex + 1];
             }

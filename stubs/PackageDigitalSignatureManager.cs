@@ -58,6 +58,11 @@ namespace System.IO.Packaging
 
         public void Sign(IEnumerable<Uri> aParts, X509Certificate aCertificate)
         {
+            // Only an RSA key can sign here; without one nothing is added to the package.
+            RSA lKey = ((X509Certificate2)aCertificate).GetRSAPrivateKey();
+            if (null == lKey)
+                throw new CryptographicException("The certificate has no RSA private key.");
+
             if (!mPackage.PartExists(SignatureOrigin))
             {
                 mPackage.CreatePart(SignatureOrigin, "application/vnd.openxmlformats-package.digital-signature-origin");
@@ -84,7 +89,7 @@ namespace System.IO.Packaging
             }
 
             SignedXml lSignedXml = new SignedXml();
-            lSignedXml.SigningKey = ((X509Certificate2)aCertificate).GetRSAPrivateKey();
+            lSignedXml.SigningKey = lKey;
             lSignedXml.AddObject(new DataObject(kObjectId, null, null, lManifest));
             lSignedXml.AddReference(new Reference("#" + kObjectId));
             lSignedXml.KeyInfo.AddClause(new KeyInfoX509Data(aCertificate));

@@ -76,11 +76,21 @@ namespace VsixSignTool.Tests
         [Fact]
         public void FailuresExitOneAndLeaveThePackageUnsigned()
         {
+            string lEcPfxPath = Path.Combine(mFolder, "ec.pfx");
+            using (ECDsa lKey = ECDsa.Create())
+            using (X509Certificate2 lCertificate = new CertificateRequest("CN=Test", lKey, HashAlgorithmName.SHA256)
+                .CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1)))
+            {
+                File.WriteAllBytes(lEcPfxPath, lCertificate.Export(X509ContentType.Pfx, "secret"));
+            }
+
             Assert.Equal(1, Run("/f", mPfxPath, "/p", "secret", mPackagePath));
             Assert.Equal(1, Run("sign", "/f", mPfxPath, "/p", "wrong", mPackagePath));
             Assert.Equal(1, Run("sign", "/f", mPfxPath, "/p", "secret", Path.Combine(mFolder, "none.vsix")));
             Assert.Equal(1, Run("sign", "/f"));
             Assert.Equal(1, Run("sign", "/f", mPfxPath, "/p"));
+            Assert.Equal(1, Run("sign", "/f", mPfxPath));
+            Assert.Equal(1, Run("sign", "/f", lEcPfxPath, "/p", "secret", mPackagePath));
             Assert.False(Validate(lPackage => { }));
         }
     }
