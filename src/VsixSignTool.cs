@@ -203,7 +203,7 @@ namespace VsixSignTool
 
                 lSignatureManager.Sign(ltUrisToSign, lCertificate2);
             }
-            catch (System.Security.Cryptography.CryptographicException e)
+            catch (CryptographicException e)
             {
                 Debug.WriteLine("SignAllParts - " + e.Message);
                 return false;
