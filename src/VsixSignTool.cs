@@ -198,10 +198,10 @@ namespace VsixSignTool
             // returns false, while other exceptions still propagate out of Main.
             try
             {
-                X509Certificate2 lCertificate2 =
+                X509Certificate2 lCertificate =
                     new X509Certificate2(aPfxFile, aPassword);
 
-                lSignatureManager.Sign(ltUrisToSign, lCertificate2);
+                lSignatureManager.Sign(ltUrisToSign, lCertificate);
             }
             catch (CryptographicException e)
             {
