@@ -209,7 +209,7 @@ namespace VsixSignTool
                 return false;
             }
 
-            // All parts (including origin and relatonships have been signed.
+            // All parts (including origin and relationships) have been signed.
             return true;
         }
     }
